@@ -14,6 +14,9 @@ namespace Personnel.Cards
         private static readonly byte[] Signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
         private const string Keyword = "npccard\0";
 
+        /// <summary>Lower-case letters, digits and dashes: safe in a path and in an address.</summary>
+        internal const string CodePattern = "^[a-z0-9][a-z0-9-]{0,63}$";
+
         /// <summary>{ok, npc, meta} for a card, {ok:false, error, message} for anything else.</summary>
         internal static JObject Read(byte[] png)
         {

@@ -34,8 +34,7 @@ namespace Personnel.Cards
         /// <summary>Raised after every change of the Cards folder, on the thread that made it.</summary>
         public static event Action Changed;
 
-        /// <summary>Lower-case letters, digits and dashes: safe in a path and in an address.</summary>
-        public static bool IsValidCode(string code) => code != null && Regex.IsMatch(code, "^[a-z0-9][a-z0-9-]{0,63}$");
+        public static bool IsValidCode(string code) => code != null && Regex.IsMatch(code, CardFile.CodePattern);
 
         public static string RoleOf(JObject npc) => (string)npc?["role"];
 

@@ -109,7 +109,7 @@ namespace Personnel.Cards
                 {
                     var (got, png) = Request(HttpMethod.Get, "/c/" + code + "/card.png", null, "Personnel").Result;
                     var r = got == 200 ? CardLibrary.Install(png, code, "inbox " + code) : CardFile.Fail("download", "HTTP " + got);
-                    PersonnelMod.Log.Msg($"[inbox] {code}: {r}");
+                    PersonnelMod.Log.Msg($"[inbox] {code}: {r.ToString(Newtonsoft.Json.Formatting.None)}");
                 }
             }
             catch (Exception e) { PersonnelMod.Log.Error("[inbox] polling NPC Vault failed: " + e.Message); }

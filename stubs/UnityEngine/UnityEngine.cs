@@ -10,10 +10,7 @@ namespace UnityEngine
     {
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static void Destroy(Object obj)
-        {
-            if (obj is GameObject go) go.Components.Clear();
-        }
+        public static void Destroy(Object obj) { }
     }
 
     public class GameObject : Object

@@ -36,7 +36,7 @@ public sealed class VaultSite : IDisposable
         foreach (var file in Directory.GetFiles(_folder, "*.png"))
         {
             var bytes = File.ReadAllBytes(file);
-            if (Regex.IsMatch(Path.GetFileNameWithoutExtension(file), "^[a-z0-9][a-z0-9-]{0,63}$") && (bool)CardFile.Read(bytes)["ok"])
+            if (Regex.IsMatch(Path.GetFileNameWithoutExtension(file), CardFile.CodePattern) && (bool)CardFile.Read(bytes)["ok"])
                 _cards[Path.GetFileNameWithoutExtension(file)] = bytes;
         }
         BaseUrl = $"http://127.0.0.1:{port}";
@@ -81,7 +81,7 @@ public sealed class VaultSite : IDisposable
             ("GET", ["api", "v1", "cards", var code]) when _cards.ContainsKey(code) => (200, Describe(code)),
             ("POST", ["api", "v1", "cards"]) when inbox != null => Upload(Body(request)),
             ("POST", ["api", "v1", "connect"]) => Connect(),
-            ("POST", ["api", "v1", "disconnect"]) when inbox != null => (_inboxes.Remove(token) ? 200 : 401, new JObject { ["ok"] = true }),
+            ("POST", ["api", "v1", "disconnect"]) when inbox != null => (200, Revoke(token)),
             ("GET", ["api", "v1", "inbox"]) when inbox != null => (200, new JObject { ["cards"] = new JArray(Take(inbox)) }),
             ("GET", ["c", var code, "card.png" or "thumb.png"]) when _cards.TryGetValue(code, out png) => (200, null),
             ("POST", ["c", var code, "send"]) when _cards.ContainsKey(code) => Send(code),
@@ -136,6 +136,12 @@ public sealed class VaultSite : IDisposable
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
         _inboxes[token] = new List<string>();
         return (200, new JObject { ["token"] = token });
+    }
+
+    private JObject Revoke(string token)
+    {
+        _inboxes.Remove(token);
+        return new JObject { ["ok"] = true };
     }
 
     private (int, JObject) Send(string code)

@@ -136,6 +136,7 @@ internal static class Card
 
     public static byte[] Make(string name, string role = "dealer", object meta = null)
     {
+        // The chunk's type leads its data here, since the CRC covers both.
         var data = Encoding.UTF8.GetBytes("tEXtnpccard\0" + JsonConvert.SerializeObject(new { npc = new { name, role }, meta = meta ?? new { creator = "tester" } }));
         var chunk = new byte[data.Length + 8];
         BinaryPrimitives.WriteInt32BigEndian(chunk, data.Length - 4);
