@@ -17,8 +17,7 @@ namespace Personnel.Cards
     {
         private static readonly object Gate = new object();
 
-        /// <summary>code -> content hash of the cards that were loaded at start.</summary>
-        internal static readonly Dictionary<string, string> AtStart;
+        /// <summary>The records of the cards that were loaded at start.</summary>
         internal static readonly List<JObject> LoadedAtStart;
 
         // An explicit static constructor runs at the library's first use, which Personnel's own
@@ -26,7 +25,6 @@ namespace Personnel.Cards
         static CardLibrary()
         {
             LoadedAtStart = Records();
-            AtStart = Hashes(LoadedAtStart);
         }
 
         public static string PackDir => Path.Combine(MelonEnvironment.UserDataDirectory, "Personnel", "Cards");

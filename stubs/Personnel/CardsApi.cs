@@ -34,9 +34,9 @@ namespace Personnel.Cards
         /// <summary>Whether the Cards folder differs from what was loaded at start.</summary>
         public static bool PendingRestart()
         {
+            var start = CardLibrary.Hashes(CardLibrary.LoadedAtStart);
             var now = CardLibrary.Hashes(CardLibrary.Records());
-            return now.Count != CardLibrary.AtStart.Count ||
-                   now.Any(c => !CardLibrary.AtStart.TryGetValue(c.Key, out var hash) || hash != c.Value);
+            return now.Count != start.Count || now.Any(c => !start.TryGetValue(c.Key, out var hash) || hash != c.Value);
         }
 
         public static string VaultState() =>

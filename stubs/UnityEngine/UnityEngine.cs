@@ -15,7 +15,7 @@ namespace UnityEngine
 
     public class GameObject : Object
     {
-        internal readonly List<Component> Components = new List<Component>();
+        private readonly List<Component> Components = new List<Component>();
         public string name;
 
         public GameObject(string name) { this.name = name; }
