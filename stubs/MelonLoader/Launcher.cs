@@ -58,10 +58,11 @@ namespace MelonLoader
                 lines.CompleteAdding();
             }) { IsBackground = true }.Start();
 
-            // One frame: at most one line of input, then every melon's OnUpdate.
+            // One frame: every line that has come in (a game handles all of a frame's input in that
+            // frame), then every melon's OnUpdate.
             while (!lines.IsCompleted)
             {
-                if (lines.TryTake(out var line)) Play(line.Trim());
+                while (lines.TryTake(out var line)) Play(line.Trim());
                 foreach (var melon in MelonBase.Melons) melon.OnUpdate();
                 Input.EndFrame();
                 Thread.Sleep(10);

@@ -66,6 +66,10 @@ public class HostTests
         game.Next("[NpcCards] [menu] page mounted over the main menu.");
         game.Send("scene Main");
         game.Next("[NpcCards] [menu] page closed (scene Main loaded).");
+        // A close asked for in the frame the page is closed and opened again is spent with it.
+        game.Send("scene Menu\nmenu menu.close\nscene Menu");
+        game.Next("[NpcCards] [menu] page closed (opened again).");
+        Assert.True((bool)game.Call("menu", "init")["ok"]);
     }
 
     [Fact]

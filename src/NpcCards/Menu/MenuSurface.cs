@@ -116,6 +116,8 @@ internal static class MenuSurface
         catch (System.Exception e) { Core.Log.Warning($"[menu] unmounting the page failed: {e.Message}"); }
         UnityEngine.Object.Destroy(_root);
         _root = null;
+        // A close request not yet acted on went with this page; the next one opened must not see it.
+        _closeRequested = false;
         Core.Log.Msg($"[menu] page closed ({why}).");
     }
 
