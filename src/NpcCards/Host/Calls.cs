@@ -27,7 +27,7 @@ internal static class Calls
     /// Name -> handler, shared by both surfaces.
     /// Any call that may run without Personnel belongs in <see cref="WithoutPersonnel"/>.
     /// </summary>
-    private static readonly Dictionary<string, System.Func<JObject, string, JObject>> Handlers =
+    private static readonly Dictionary<string, Func<JObject, string, JObject>> Handlers =
         new(StringComparer.Ordinal)
         {
             ["init"] = (_, where) => Init(where),
@@ -67,12 +67,9 @@ internal static class Calls
             app.Orientation("landscape", "portrait");
             // The same Handlers table feeds both surfaces, so a call added there reaches the phone
             // and the menu alike.
-            foreach (System.Collections.Generic.KeyValuePair<string, System.Func<JObject, string, JObject>> kv in Handlers)
+            foreach (KeyValuePair<string, Func<JObject, string, JObject>> h in Handlers)
             {
-                // Each lambda gets its own copy of the pair, so every handler is bound to its own
-                // name and delegate.
-                System.Collections.Generic.KeyValuePair<string, System.Func<JObject, string, JObject>> h = kv;
-                app.OnCall(h.Key, new System.Func<string, string>(arg => Run(h.Key, arg, "phone", h.Value)));
+                app.OnCall(h.Key, arg => Run(h.Key, arg, "phone", h.Value));
             }
 
             // Kept so pages can emit to the phone app later.
@@ -82,7 +79,7 @@ internal static class Calls
                 ? "[phone] app registered with Sideload."
                 : "[phone] Sideload is not loaded yet - the app registration is queued.");
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             Core.Log.Error($"[phone] registering the phone app failed: {e}");
         }
@@ -91,17 +88,16 @@ internal static class Calls
     /// <summary>Register the call handlers with the menu surface, so the menu finds them.</summary>
     internal static void RegisterMenu(Sideload.Api.SurfaceHandle surface)
     {
-        foreach (System.Collections.Generic.KeyValuePair<string, System.Func<JObject, string, JObject>> kv in Handlers)
+        foreach (KeyValuePair<string, Func<JObject, string, JObject>> h in Handlers)
         {
-            System.Collections.Generic.KeyValuePair<string, System.Func<JObject, string, JObject>> h = kv;
             // The "menu" tag passed here is what RequestClose checks; the phone passes "phone" and
             // so can never close the menu page.
-            surface.OnCall(h.Key, new System.Func<string, string>(arg => Run(h.Key, arg, "menu", h.Value)));
+            surface.OnCall(h.Key, arg => Run(h.Key, arg, "menu", h.Value));
         }
     }
 
     /// <summary>Run one call: the argument is JSON text, the answer leaves as JSON text.</summary>
-    private static string Run(string name, string arg, string where, System.Func<JObject, string, JObject> handler)
+    private static string Run(string name, string arg, string where, Func<JObject, string, JObject> handler)
     {
         try
         {
@@ -122,7 +118,7 @@ internal static class Calls
             // empty reply.
             return (r ?? Fail("Something went wrong. See the log.")).ToString(Formatting.None);
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             // Any exception, including bad JSON or a missing argument that the cast turns into
             // null, is logged with the raw argument and answered as a failure, so the page never
