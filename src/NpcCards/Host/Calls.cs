@@ -108,7 +108,7 @@ internal static class Calls
                 Core.Log.Warning($"[{where}] {name} refused: Personnel is not loaded.");
                 // The gate runs before the argument is parsed, so a refused call never touches its
                 // handler or the types it needs.
-                return Fail("Personnel is not loaded.").ToString(Formatting.None);
+                return Fail(PersonnelCheck.Notice).ToString(Formatting.None);
             }
             // An empty or blank argument becomes an empty object, so handlers that take no
             // arguments never get null.
@@ -146,7 +146,7 @@ internal static class Calls
             {
                 ["ok"] = true,
                 ["where"] = where,
-                ["version"] = "1.2.0",
+                ["version"] = ModVersion.Current,
                 ["strings"] = Strings.ForPage(),
                 ["personnelMissing"] = true
             };
@@ -162,7 +162,7 @@ internal static class Calls
     {
         ["ok"] = true,
         ["where"] = where,
-        ["version"] = "1.2.0",
+        ["version"] = ModVersion.Current,
         ["strings"] = Strings.ForPage(),
         // The whole vault in one answer.
         ["vault"] = Vault.State(),

@@ -118,7 +118,7 @@ internal static class Strings
             {
                 if (stream == null)
                 {
-                    Core.Log.Warning("[l10n] NpcCards.Assets.app.de.json is not embedded - the app shows English only.");
+                    Core.Log.Warning($"[l10n] {Resource} is not embedded - the app shows English only.");
                     return;
                 }
                 using (var reader = new StreamReader(stream))

@@ -309,8 +309,8 @@ namespace NpcCards.Host
             // The trailing slash stops a host that only starts with the vault's name from
             // matching. The two other pages must match exactly.
             bool ours = !string.IsNullOrEmpty(url) && (url.StartsWith(vault, StringComparison.OrdinalIgnoreCase)
-                || url == "https://thunderstore.io/c/schedule-i/p/WelteNia/Personify/"
-                || url == "https://thunderstore.io/c/schedule-i/p/WelteNia/Siesta/");
+                || url == Calls.PersonifyUrl
+                || url == SiestaHint.Url);
 
             if (!ours)
             {
