@@ -170,7 +170,7 @@ internal static class Library
     {
         // Any failure to read or parse the list gives an empty list, which Summary then reports as
         // every loaded card leaving.
-        try { return ((JArray)JArray.Parse(CardsApi.List())).OfType<JObject>().Where(c => !string.IsNullOrEmpty((string)c["code"])).ToList(); }
+        try { return JArray.Parse(CardsApi.List()).OfType<JObject>().Where(c => !string.IsNullOrEmpty((string)c["code"])).ToList(); }
         catch (Exception e) { Core.Log.Error("[cards] reading the installed cards from Personnel failed: " + e.Message); return new List<JObject>(); }
     }
 

@@ -125,8 +125,8 @@ internal static class Strings
                 {
                     foreach (var p in JObject.Parse(reader.ReadToEnd()).Properties())
                         if (p.Value.Type == JTokenType.String) German[p.Name] = (string)p.Value;
-                    WelteNia.Localization.L10n.Register("de", German);
-                    Core.Log.Msg($"[l10n] {German.Count} German strings registered; language {WelteNia.Localization.L10n.Language}.");
+                    L10n.Register("de", German);
+                    Core.Log.Msg($"[l10n] {German.Count} German strings registered; language {L10n.Language}.");
                 }
             }
         }

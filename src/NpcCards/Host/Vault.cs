@@ -46,7 +46,6 @@ namespace NpcCards.Host
 
                     // Peek at the outside only: how many cards came back and what the next page is, for the log.
                     JToken parsed;
-                    int count;
 
                     try
                     {
@@ -61,7 +60,7 @@ namespace NpcCards.Host
 
                     // A count of -1 means the answer has no "cards" array, for example a single
                     // card. Such answers are logged only as "ok".
-                    count = (parsed["cards"] as JArray)?.Count ?? -1;
+                    int count = (parsed["cards"] as JArray)?.Count ?? -1;
 
                     Core.Log.Msg("[vault] GET " + path + ": "
                         + (count < 0 ? "ok" : count + " card(s), next " + ((string)parsed["next"] ?? "none")) + ".");
@@ -138,7 +137,7 @@ namespace NpcCards.Host
 
                     // Once connected, the page also gets the full state, so it does not have to
                     // ask again.
-                    if ((string)answer["state"] == "connected")
+                    if (state == "connected")
                         Pages.Emit("vault.state", Vault.State());
                 });
 
@@ -264,7 +263,7 @@ namespace NpcCards.Host
         internal static JObject State()
         {
             // Unlike BaseUrl, a parse failure here is not caught.
-            JObject state = JObject.Parse(Personnel.Cards.CardsApi.VaultState());
+            JObject state = JObject.Parse(CardsApi.VaultState());
             state["ok"] = true;
             return state;
         }
@@ -379,7 +378,7 @@ namespace NpcCards.Host
                         if (res.IsSuccessStatusCode)
                             png = await res.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
                         else
-                            error = "HTTP " + ((int)res.StatusCode).ToString();
+                            error = "HTTP " + (int)res.StatusCode;
                     }
                 }
                 catch (Exception ex)
